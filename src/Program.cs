@@ -61,16 +61,15 @@ namespace PluginConsole
         }
         /// <summary>
         /// Merges pad padnr and pad tocon into one net. A net id is always some pad's PAD_ID. If
-        /// padnr has no net yet (or net 0), it takes tocon's id. If tocon is also unassigned, it
+        /// padnr has no net yet, it takes tocon's id. If tocon is also unassigned, it
         /// then takes padnr's new id, which is tocon. If both pads already have different nets,
         /// every pad in tocon's net is renamed to padnr's net.
         /// </summary>
         private static void Addorgconnection(int padnr, int tocon)
         {
             int c=getnet(padnr);
-            // A value of 0 counts as "no net" here as well as -1, so a pad whose net id is 0 is
-            // reassigned rather than merged.
-            if (c <= 0) {
+            // Only -1 means "no net": a net id of 0 is the net of the pad whose PAD_ID is 0.
+            if (c < 0) {
                 setnet(padnr,tocon);
                 c=getnet(tocon);
                 if (c < 0) {
@@ -166,9 +165,8 @@ namespace PluginConsole
                             string[] subwords = words[i].Split(padInfo2, StringSplitOptions.RemoveEmptyEntries);
                         }
                         Nrofpads++;
-                        // Stops at 999 pads so that every array index stays below 1000. This
-                        // leaves one slot spare.
-                        if (Nrofpads >= (int)(DEFINE.MAXNUMBEROFPADS - 1)) {
+                        // Stops past 999 pads so that every array index stays below 1000.
+                        if (Nrofpads > (int)(DEFINE.MAXNUMBEROFPADS - 1)) {
                             Console.WriteLine("Error 134: Too many connected pads (max 999)");
                             Environment.Exit(134);
                         }
@@ -260,8 +258,8 @@ namespace PluginConsole
                 string[] words = line.Split(padInfo1, StringSplitOptions.RemoveEmptyEntries);
                 int temp = -1;
                 // A line without PAD_ID is copied unchanged. An empty line splits to an empty
-                // array, so words[0] would throw here.
-                if (words.Length<=1) {
+                // array and is left out.
+                if (words.Length==1) {
                     sw.WriteLine(words[0]);
                 }
                 else if (words.Length > 1) {
@@ -520,9 +518,9 @@ namespace PluginConsole
 
 
             infile = args[0];
-            // outfile is the path cut at the first '.', so a dot in a folder name cuts the path
-            // short. The report goes in the input's folder, which needs a '\' in the path.
-            outfile = infile.Substring(0, infile.IndexOf('.'));
+            // outfile is the path cut at its last '.'. The report goes in the input's folder,
+            // which needs a '\' in the path.
+            outfile = infile.Substring(0, infile.LastIndexOf('.'));
             reportfilename = infile.Substring(0, infile.LastIndexOf('\\'));
             outfile += "_out.tmp";
             reportfilename += "\\Reconnect_rep.txt";
