@@ -61,8 +61,8 @@ namespace PluginConsole
         }
         /// <summary>
         /// Merges pad padnr and pad tocon into one net. A net id is always some pad's PAD_ID. If
-        /// padnr has no net yet, it takes tocon's id. If tocon is also unassigned, it
-        /// then takes padnr's new id, which is tocon. If both pads already have different nets,
+        /// padnr has no net yet, it takes tocon's net. If tocon is also unassigned, both
+        /// take tocon's id. If both pads already have different nets,
         /// every pad in tocon's net is renamed to padnr's net.
         /// </summary>
         private static void Addorgconnection(int padnr, int tocon)
@@ -76,6 +76,7 @@ namespace PluginConsole
                     c = getnet(padnr);
                     setnet(tocon,c);
                 }
+                setnet(padnr,c);
             }
             else {
                 c = getnet(padnr);
@@ -265,6 +266,8 @@ namespace PluginConsole
                 else if (words.Length > 1) {
                     sw.Write(words[0]);
                     sw.Write("PAD_ID=");
+                    // A pad with no CON list ends its id with the ';'.
+                    words[1] = words[1].TrimEnd(';');
                     sw.Write(words[1]);
                     int temp1 = stringtoint(words[1]);
                     // newcon is -1 for the first pad (root) of each net and for pads never
@@ -398,7 +401,8 @@ namespace PluginConsole
             //Optimering
           
             for (int pad=0; pad < Nrofpads; pad++) {
-                if (!opt[pad]) {                        //om inte optimerad
+                // A pad with net -1 has no connections: it is in no net and is left alone.
+                if (!opt[pad] && net[pad] >= 0) {       //om inte optimerad
                     h=net[pad];                        //använd nät som endast har endast ett element
                     // A net is counted only when its first pad is seen. Later pads of the same net
                     // are already marked opt by the time the loop reaches them.

@@ -84,6 +84,25 @@ namespace PluginConsole.Tests
         }
 
         [Fact]
+        public void its_own_output_reconnects_to_the_same_board()
+        {
+            // Roots have no CON list, and each CON stands on the child's line alone.
+            Result r = run("run", reconnected, BOARD, "/A");
+            Assert.Equal(1, r.code);
+            Assert.Equal(reconnected, r.output);
+            Assert.Contains("Number of nets: 2", r.report);
+        }
+
+        [Fact]
+        public void pads_without_connections_stay_unconnected()
+        {
+            string[] lone = { pad(7, 0, 90000), pad(8, 10000, 90000) };
+            Result r = run("run", twonets.Concat(lone).ToArray(), BOARD, "/A");
+            Assert.Equal(reconnected.Concat(lone).ToArray(), r.output);
+            Assert.Contains("Number of connections after: 4", r.report);
+        }
+
+        [Fact]
         public void an_empty_line_is_left_out()
         {
             Result r = run("run", twonets.Take(4).Append("").Concat(twonets.Skip(4)).ToArray(), BOARD, "/A");
