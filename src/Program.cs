@@ -21,17 +21,17 @@ namespace PluginConsole
         private static StreamWriter sw;
         private static StreamReader sr;
         private static int arraylength = 1000;
-        private static int[] pad_id = new int[1000];
-        private static int[] x = new int[1000];
-        private static int[] y = new int[1000];
-        private static int[] net = new int[1000];
-        private static int[] newcon = new int[1000];
-        private static bool[] opt = new bool[1000];
-        private static int[] comp_nr = new int[1000]; //componentnr for ConVec calculation (as it is not relitive)
-        private static int[] ConVecX = new int[1000]; //Connection vector
-        private static int[] ConVecY = new int[1000];
-        private static int[] ConVecWeight= new int[1000];
-        private static int[] thiscost = new int[1000];
+        private static int[] pad_id = new int[arraylength];
+        private static int[] x = new int[arraylength];
+        private static int[] y = new int[arraylength];
+        private static int[] net = new int[arraylength];
+        private static int[] newcon = new int[arraylength];
+        private static bool[] opt = new bool[arraylength];
+        private static int[] comp_nr = new int[arraylength]; //componentnr for ConVec calculation (as it is not relitive)
+        private static int[] ConVecX = new int[arraylength]; //Connection vector
+        private static int[] ConVecY = new int[arraylength];
+        private static int[] ConVecWeight= new int[arraylength];
+        private static int[] thiscost = new int[arraylength];
         private static int Nrofpads = 0;
         private static int Totallength_old = 0;
         private static int Totallength_new = 0;
