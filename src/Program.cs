@@ -257,7 +257,6 @@ namespace PluginConsole
                     weight = 0;
                 }
                 string[] words = line.Split(padInfo1, StringSplitOptions.RemoveEmptyEntries);
-                int temp = -1;
                 // A line without PAD_ID is copied unchanged. An empty line splits to an empty
                 // array and is left out.
                 if (words.Length==1) {
@@ -269,10 +268,10 @@ namespace PluginConsole
                     // A pad with no CON list ends its id with the ';'.
                     words[1] = words[1].TrimEnd(';');
                     sw.Write(words[1]);
-                    int temp1 = stringtoint(words[1]);
+                    int padid = stringtoint(words[1]);
                     // newcon is -1 for the first pad (root) of each net and for pads never
                     // connected. Those get no CON at all.
-                    int newcon = getnewcon(temp1);
+                    int newcon = getnewcon(padid);
                     if (newcon==-1) {
                         sw.Write(";\r\n");
                     }
@@ -280,12 +279,12 @@ namespace PluginConsole
                         sw.Write(",CON0=");
                         sw.Write(String.Format("{0:d};\r\n", newcon));
                     }
-                    temp=getindex(temp1);
-                    calculate_extend(temp, component_start);
+                    int padindex=getindex(padid);
+                    calculate_extend(padindex, component_start);
                     component_start = false;
-                    x_tp+=ConVecX[temp]*ConVecWeight[temp];
-                    y_tp += ConVecY[temp] * ConVecWeight[temp];
-                    weight += ConVecWeight[temp];
+                    x_tp+=ConVecX[padindex]*ConVecWeight[padindex];
+                    y_tp += ConVecY[padindex] * ConVecWeight[padindex];
+                    weight += ConVecWeight[padindex];
                 }
             }
             sr.Close();
