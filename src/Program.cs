@@ -142,12 +142,12 @@ namespace PluginConsole
 
             while (sr.Peek() >= 0) {
                 line = sr.ReadLine();
-                string[] padInfo1 = { "PAD_ID=", ",CON", ";" };
-                string[] padInfo2 = { "=" };
-                string[] padInfoNew = { ",POS=", "/", ",SIZE_X=", ",FORM=" };
+                string[] padSeparators = { "PAD_ID=", ",CON", ";" };
+                string[] conSeparators = { "=" };
+                string[] posSeparators = { ",POS=", "/", ",SIZE_X=", ",FORM=" };
                 // Splitting on "PAD_ID=", ",CON" and ";" leaves the text before PAD_ID in
                 // words[0], the id in words[1] and each "n=id" connection in words[2..].
-                string[] words = line.Split(padInfo1, StringSplitOptions.RemoveEmptyEntries);
+                string[] words = line.Split(padSeparators, StringSplitOptions.RemoveEmptyEntries);
                 if (line.Contains("BEGIN_COMPONENT")) {
                     componentnr++;
                 }
@@ -157,13 +157,13 @@ namespace PluginConsole
                         comp_nr[Nrofpads] = componentnr;
                         // words[0] is expected to hold ",POS=x/y,SIZE_X=...,FORM=..." and split
                         // into four parts. Otherwise x and y keep their cleared value of -1.
-                        string[] padPosition = words[0].Split(padInfoNew, StringSplitOptions.RemoveEmptyEntries);
+                        string[] padPosition = words[0].Split(posSeparators, StringSplitOptions.RemoveEmptyEntries);
                         if (padPosition.Length == 4) {
                             x[Nrofpads] = stringtoint(padPosition[1]);
                             y[Nrofpads] = stringtoint(padPosition[2]);
                         }
                         for (int i = 2; i < words.Length; i++) {
-                            string[] subwords = words[i].Split(padInfo2, StringSplitOptions.RemoveEmptyEntries);
+                            string[] subwords = words[i].Split(conSeparators, StringSplitOptions.RemoveEmptyEntries);
                         }
                         Nrofpads++;
                         // Stops past 999 pads so that every array index stays below 1000.
@@ -190,10 +190,10 @@ namespace PluginConsole
             }
             while (sr.Peek() >= 0) {
                 string line = sr.ReadLine();
-                string[] padInfo1 = { "PAD_ID=", ",CON", ";" };
-                string[] padInfo2 = { "=" };
+                string[] padSeparators = { "PAD_ID=", ",CON", ";" };
+                string[] conSeparators = { "=" };
                
-                string[] words = line.Split(padInfo1, StringSplitOptions.RemoveEmptyEntries);
+                string[] words = line.Split(padSeparators, StringSplitOptions.RemoveEmptyEntries);
                 int padid_temp = -1;
                 int con_temp = -1;
                
@@ -205,7 +205,7 @@ namespace PluginConsole
                             reportfile.Write(string.Format("pad_id {0} x {1} y {2} CON: ", padid_temp, x[getindex(padid_temp)], y[getindex(padid_temp)]));
                         }
                         for (int i = 2; i < words.Length; i++) {
-                            string[] subwords = words[i].Split(padInfo2, StringSplitOptions.RemoveEmptyEntries);
+                            string[] subwords = words[i].Split(conSeparators, StringSplitOptions.RemoveEmptyEntries);
                             if (subwords.Length > 1) {
                                 con_temp = stringtoint(subwords[1]);
                                 Addorgconnection(padid_temp, con_temp);
@@ -241,7 +241,7 @@ namespace PluginConsole
             sr.BaseStream.Seek(0, SeekOrigin.Begin);
             while (sr.Peek() >= 0) {
                 line=sr.ReadLine();
-                string [] padInfo1 = { "PAD_ID=",",CON" };
+                string [] padSeparators = { "PAD_ID=",",CON" };
                 
                  if (line.Contains("BEGIN_COMPONENT")) {
                     component_start = true;
@@ -256,7 +256,7 @@ namespace PluginConsole
                     y_tp = 0;
                     weight = 0;
                 }
-                string[] words = line.Split(padInfo1, StringSplitOptions.RemoveEmptyEntries);
+                string[] words = line.Split(padSeparators, StringSplitOptions.RemoveEmptyEntries);
                 // A line without PAD_ID is copied unchanged. An empty line splits to an empty
                 // array and is left out.
                 if (words.Length==1) {
